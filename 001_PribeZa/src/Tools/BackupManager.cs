@@ -24,7 +24,7 @@ namespace PribeZa.Tools {
 				// Handlers are attached before Start so no finished or log event from the task is
 				// missed.
 				BackupTask.BackupFinished += TaskFinished;
-				if (setting.LogLevel != Setting.LogLevelEnum.none) {
+				if (setting.LogLevel != Globals.LogLevel.None) {
 					BackupTask.NewLogEntry += NewLogEntry;
 					_lastLogEvent = DateTime.Now;
 					// 20000000 ticks of 100 ns make two seconds, so the seconds differ and the
@@ -48,7 +48,7 @@ namespace PribeZa.Tools {
 
 		// Task has finished. Flush log and release backuptask
 		private void TaskFinished(object sender, EventArgs e) {
-			if (BackupTask.Setting.LogLevel != Setting.LogLevelEnum.none) {
+			if (BackupTask.Setting.LogLevel != Globals.LogLevel.None) {
 				// The log is handed to the manager unless it is both written to disk and kept out
 				// of memory.
 				if ((!BackupTask.Setting.LogToDisk) || (!BackupTask.Setting.LogNotInMemory)) {

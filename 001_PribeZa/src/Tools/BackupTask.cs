@@ -28,6 +28,7 @@ namespace PribeZa.Tools
 		public int BackupProgress { get; set; }
 
 		private Thread _backupThread;
+		private volatile bool _stopRequested;
 
 		/// <summary>
 		/// Zeigt die eingestellten Informationen für die Sicherung an.
@@ -94,9 +95,9 @@ namespace PribeZa.Tools
 		public void Stop()
 		{
 			AddLog("Stop requested", Globals.LogLevel.Minimum, true);
-			// Abort only requests the stop. The worker checks AbortRequested between steps and
+			// This only requests the stop. The worker checks AbortRequested between steps and
 			// then calls SavingDone, so the log is closed and BackupFinished is raised.
-			_backupThread.Abort();
+			_stopRequested = true;
 		}
 
 		private void Clear()
@@ -117,9 +118,9 @@ namespace PribeZa.Tools
 			get
 			{
 				if (_backupThread == null) return false;
-				// This is true only between the Abort call and the moment the thread actually
-				// unwinds. After SavingDone clears _backupThread it reads false again.
-				return _backupThread.ThreadState == System.Threading.ThreadState.AbortRequested;
+				// This is true from the Stop call on. After SavingDone clears _backupThread it reads
+				// false again.
+				return _stopRequested;
 			}
 		}
 
@@ -650,21 +651,21 @@ namespace PribeZa.Tools
 				this.AddLog(ResManager.Str("CopySyncTimes"), Globals.LogLevel.Alles);
 				foreach (string fd in si.Directories.Keys)
 				{
+					string directory = this.Setting.TargetFolder + "\\Current\\" + this.RelativePath(si.Directories[fd].FullName);
+					if (!ti.Directories.ContainsKey(fd))
+					{
+						// Folders first seen in this run, the roots too, are added to targetInfo so
+						// CheckAndRemove and a cached targetInfo do not treat them as unknown.
+						ti.Directories.Add(fd, new PribeZa.Tools.IO.DirectoryInfo(directory));
+					}
+
 					// Root folders, where Parent is null, are skipped, and their target times are
 					// left unchanged.
 					if (si.Directories[fd].Parent != null)
 					{
-						string directory = this.Setting.TargetFolder + "\\Current\\" + this.RelativePath(si.Directories[fd].FullName);
 						if (PribeZa.Tools.IO.Directory.Exists(directory) && !si.IsFileOrFolderNotReachable(fd))
 						{
 							this.SetDirInfos(si.Directories[fd], new PribeZa.Tools.IO.DirectoryInfo(directory));
-						}
-
-						if (!ti.Directories.ContainsKey(fd))
-						{
-							// Folders first seen in this run are added to targetInfo so
-							// CheckAndRemove does not treat them as unknown.
-							ti.Directories.Add(fd, new PribeZa.Tools.IO.DirectoryInfo(directory));
 						}
 
 						string toDir = TargetDirectory + this.RelativePath(si.Directories[fd].FullName);
@@ -738,10 +739,10 @@ namespace PribeZa.Tools
 						string[] folders = f.Split('\\');
 						StringBuilder fname = new StringBuilder();
 						int start1 = 0;
-						// A one-character first segment is the drive letter produced by
+						// The first segment is the drive letter or the server_share produced by
 						// RelativePath, for example "C" in "C\data\a.txt". It becomes the first
-						// path part directly.
-						if (folders[0].Length == 1) { fname.Append(folders[0]); start1++; }
+						// path part directly, since TargetInfo holds no entry for it.
+						fname.Append(folders[0]); start1++;
 						for (int part = start1; part < folders.Length - 1; part++)
 						{
 							fname.Append((fname.Length > 0 ? "\\" : "") + folders[part]);

@@ -73,10 +73,11 @@ namespace PribeZa.Tools.IO
 				string parentName = "";
 				if (_dirData.DirectoryName.StartsWith(@"\\"))
 				{
-					// The two leading separators become two empty parts. With six parts or fewer,
-					// no parent is returned.
+					// The two leading separators become two empty parts. With five parts or fewer,
+					// no parent is returned, so a folder directly in a share has none, as one
+					// directly under a drive.
 					string[] netPath = _dirData.DirectoryName.Split(new char[] { '\\' });
-					if (netPath.Length <= 6)
+					if (netPath.Length <= 5)
 						return null;
 					parentName = string.Join("\\", netPath, 0, netPath.Length - 1);
 				} else
