@@ -56,6 +56,25 @@ namespace PribeZa.Tests
         }
 
         [Fact]
+        public void EmptySelectionOrDeleteTakesTheJobOutOfTheQueue()
+        {
+            var tree = new TreeView();
+            tree.Nodes.Add(new TreeNode("data", 1, 1) { Tag = @"X:\data", Checked = true });
+            var manager = new SettingsManager();
+            Assert.True(manager.SaveSetting("kept", tree, "/t", 1, 2, 5, 0, false, false, true));
+            Assert.True(manager.SaveSetting("emptied", tree, "/t", 1, 2, 5, 0, false, false, true));
+            Assert.True(manager.SaveSetting("deleted", tree, "/t", 1, 2, 5, 0, false, false, true));
+            tree.Nodes[0].Checked = false;
+
+            Assert.False(manager.SaveSetting("emptied", tree, "/t", 1, 2, 5, 0, false, false, true));
+            Assert.True(manager.DeleteSetting("deleted"));
+            Assert.False(manager.DeleteSetting("deleted"));
+
+            Assert.Equal(new[] { "kept" }, manager.SettingNames.Keys);
+            Assert.Equal(new[] { "kept" }, manager.NextRunningTasks.ConvertAll(s => s.Name));
+        }
+
+        [Fact]
         public void SettingsFileThatDoesNotParseIsReplacedByEmptySettings()
         {
             File.WriteAllText(SettingsFile, "<RDWinBackup><Manager>");

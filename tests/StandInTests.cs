@@ -164,6 +164,16 @@ namespace PribeZa.Tests
             selectable.ScanThisServer(node);
             Assert.Equal(new[] { "docs", "Music" }, node.Nodes.Cast<System.Windows.Forms.TreeNode>().Select(n => n.Text));
             Assert.Equal("Old", selectable.FindNodeOfFolder(computer + @"\Music").Nodes[0].Text);
+
+            // A saved job's folder on a share is found again in a new tree, scanning on the way.
+            var job = new Setting("job");
+            job.SelectedFolder.Add(computer + @"\Music\Old", true);
+            selectable = new SelectableFolder();
+            var tree = new System.Windows.Forms.TreeView();
+            selectable.FillTree(tree);
+            job.CheckTreeView(tree, selectable);
+            Assert.True(selectable.FindNodeOfFolder(computer + @"\Music\Old").Checked);
+            Assert.False(selectable.FindNodeOfFolder(computer + @"\docs").Checked);
         }
     }
 }

@@ -34,7 +34,7 @@ namespace PribeZa.Forms {
             this.lblStatus = new System.Windows.Forms.Label();
             this.label1 = new System.Windows.Forms.Label();
             this.tvLogs = new System.Windows.Forms.TreeView();
-            this.txtLog = new System.Windows.Forms.TextBox();
+            this.lstLog = new System.Windows.Forms.ListBox();
             this.btnDeleteLog = new System.Windows.Forms.Button();
             this.timer = new System.Windows.Forms.Timer(this.components);
             this.SuspendLayout();
@@ -94,14 +94,12 @@ namespace PribeZa.Forms {
             this.tvLogs.Name = "tvLogs";
             this.tvLogs.AfterSelect += new System.Windows.Forms.TreeViewEventHandler(this.tvLogs_AfterSelect);
             // 
-            // txtLog
+            // lstLog
             // 
-            this.txtLog.Multiline = true;
-            this.txtLog.ReadOnly = true;
-            this.txtLog.ScrollBars = System.Windows.Forms.ScrollBars.Both;
-            this.txtLog.WordWrap = false;
-            resources.ApplyResources(this.txtLog, "txtLog");
-            this.txtLog.Name = "txtLog";
+            this.lstLog.HorizontalScrollbar = true;
+            this.lstLog.IntegralHeight = false;
+            resources.ApplyResources(this.lstLog, "lstLog");
+            this.lstLog.Name = "lstLog";
             // 
             // btnDeleteLog
             // 
@@ -121,7 +119,7 @@ namespace PribeZa.Forms {
             resources.ApplyResources(this, "$this");
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.Controls.Add(this.btnDeleteLog);
-            this.Controls.Add(this.txtLog);
+            this.Controls.Add(this.lstLog);
             this.Controls.Add(this.tvLogs);
             this.Controls.Add(this.label1);
             this.Controls.Add(this.lblStatus);
@@ -148,7 +146,7 @@ namespace PribeZa.Forms {
         private System.Windows.Forms.Label lblStatus;
         private System.Windows.Forms.Label label1;
         private System.Windows.Forms.TreeView tvLogs;
-        private System.Windows.Forms.TextBox txtLog;
+        private System.Windows.Forms.ListBox lstLog;
         private System.Windows.Forms.Button btnDeleteLog;
         private System.Windows.Forms.Timer timer;
     }

@@ -170,11 +170,13 @@ namespace PribeZa.Forms
 
         private void ShowLog() {
             var runNode = tvLogs.SelectedNode;
-            if (runNode == null || runNode.Parent == null) {
-                txtLog.Text = "";
-                return;
+            lstLog.BeginUpdate();
+            lstLog.Items.Clear();
+            if (runNode != null && runNode.Parent != null) {
+                var log = Globals.BackupManager.LogManager.GetLog(new Setting(runNode.Parent.Text), runNode.Text);
+                lstLog.Items.AddRange(log.Split(new[] { Environment.NewLine }, StringSplitOptions.None));
             }
-            txtLog.Text = Globals.BackupManager.LogManager.GetLog(new Setting(runNode.Parent.Text), runNode.Text);
+            lstLog.EndUpdate();
         }
 
         private void tvLogs_AfterSelect(object sender, TreeViewEventArgs e) {
