@@ -14,6 +14,9 @@ namespace PribeZa.Forms
 
         public FrmSettings() {
             InitializeComponent();
+            // Close saves in its Click handler and closes the form there: with a DialogResult the
+            // button would let Mono raise FormClosing (which reloads the settings) before Click.
+            btnClose.DialogResult = DialogResult.None;
             // Captures the margins between the tree and the form edges once, before any stored
             // size is applied, so ResizeControls can stretch only the tree and keep those margins.
             _deltaHeight = Height - treeSelected.Top - treeSelected.Height;
@@ -423,6 +426,7 @@ namespace PribeZa.Forms
                 Globals.Settings.StatusPort = port;
             }
             Globals.SaveSettings();
+            Close();
         }
 
    }
