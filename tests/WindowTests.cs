@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using PribeZa.Forms;
@@ -50,6 +51,45 @@ namespace PribeZa.Tests
 
             Globals.LoadSettings();
             Assert.Equal(new[] { "Documents" }, Globals.Settings.SettingNames.Keys);
+        }
+
+        [Fact]
+        public void DeleteLogTakesTheRunOutOfTheListAndTheNextRunsLogStillShows()
+        {
+            var folder = TestSupport.NewDriveFolder("logs");
+            TestSupport.Write(TestSupport.LinuxPath(folder) + "/a.txt", "a");
+            SaveJobs(folder, "Deleted log", "Next log");
+            var form = new FrmMain();
+            try {
+                form.Show();
+                var start = Control<Button>(form, "btnStart");
+                var tree = Control<TreeView>(form, "tvLogs");
+                Action run = () => {
+                    start.PerformClick();
+                    var end = DateTime.Now.AddSeconds(60);
+                    while (Globals.BackupManager.IsTaskRunning && DateTime.Now < end) {
+                        Application.DoEvents();
+                    }
+                    Assert.False(Globals.BackupManager.IsTaskRunning);
+                };
+                Func<string[]> jobs = () => tree.Nodes.Cast<TreeNode>().Select(n => n.Text).ToArray();
+                run();
+                var runNode = tree.Nodes.Cast<TreeNode>().Single(n => n.Text == "Deleted log").Nodes[0];
+                tree.SelectedNode = runNode;
+                Assert.NotEmpty(Control<ListBox>(form, "lstLog").Items);
+
+                Control<Button>(form, "btnDeleteLog").PerformClick();
+
+                Assert.False(Globals.BackupManager.LogManager.HasLog(new Setting("Deleted log"), runNode.Text));
+                Assert.DoesNotContain("Deleted log", jobs());
+                Assert.Empty(Control<ListBox>(form, "lstLog").Items);
+                run();
+                Assert.Contains("Next log", jobs());
+                Assert.DoesNotContain("Deleted log", jobs());
+            }
+            finally {
+                form.Close();
+            }
         }
     }
 }

@@ -153,6 +153,9 @@ namespace PribeZa.Forms
         private void FillLogs() {
             var selected = tvLogs.SelectedNode != null ? tvLogs.SelectedNode.FullPath : null;
             tvLogs.BeginUpdate();
+            // Mono keeps a removed node selected through Nodes.Clear(), so the selection is let go
+            // first and only set again on a run that is still there.
+            tvLogs.SelectedNode = null;
             tvLogs.Nodes.Clear();
             foreach (var name in Globals.BackupManager.LogManager.GetSettingNames()) {
                 var settingNode = tvLogs.Nodes.Add(name);
