@@ -28,7 +28,7 @@ namespace PribeZa.Tests
 
         static string Send(int port, string request)
         {
-            using (var client = new TcpClient("127.0.0.1", port)) {
+            using (var client = new TcpClient("127.0.0.1", port) { ReceiveTimeout = 10000 }) {
                 var stream = client.GetStream();
                 var bytes = Encoding.ASCII.GetBytes(request);
                 stream.Write(bytes, 0, bytes.Length);
@@ -60,6 +60,8 @@ namespace PribeZa.Tests
                 Assert.Contains("<tr><td>Größer</td><td>22:00</td><td>6</td></tr>", page);
                 Assert.Contains("visibility:hidden", page);
                 Assert.Equal("", Send(port, "POST / HTTP/1.1\r\nContent-Length: 0\r\n\r\n"));
+                // A request without the HTTP version gets no page, and its connection is closed.
+                Assert.Equal("", Send(port, "GET /\r\n\r\n"));
             }
             finally {
                 server.Stop();

@@ -184,31 +184,33 @@ namespace RDStatusServer
 ");
 
             //Part of running overall status
-            template.Replace("{RUNNING}", CurrentBackupTask != null ? "visible" : "hidden");
+            // Read once, since the backup's end sets the property to null while a page is built.
+            PribeZa.Tools.BackupTask currentBackupTask = CurrentBackupTask;
+            template.Replace("{RUNNING}", currentBackupTask != null ? "visible" : "hidden");
             // When no task is running, the placeholders in the hidden table stay in the page as
             // literal text.
-            if (CurrentBackupTask != null)
+            if (currentBackupTask != null)
             {
-                template.Replace("{JOBNAME}", CurrentBackupTask.Setting.Name);
-                template.Replace("{ACTION}", CurrentBackupTask.BackupStep);
-                template.Replace("{OVERALL}", CurrentBackupTask.BackupProgress.ToString());
+                template.Replace("{JOBNAME}", currentBackupTask.Setting.Name);
+                template.Replace("{ACTION}", currentBackupTask.BackupStep);
+                template.Replace("{OVERALL}", currentBackupTask.BackupProgress.ToString());
 
                 // The +1 in the divisor keeps a zero BackupBytes from dividing by zero and keeps
                 // the result at most 100, matching the 100px bar; 50 of 200 bytes gives 5000 / 201
                 // = 24.88, rounded to 25.
-                Int32 copied = (Int32)Math.Round((Decimal)(CurrentBackupTask.BackupedBytes * 100) / (CurrentBackupTask.BackupBytes + 1), 0);
+                Int32 copied = (Int32)Math.Round((Decimal)(currentBackupTask.BackupedBytes * 100) / (currentBackupTask.BackupBytes + 1), 0);
                 template.Replace("{COPIED}", copied.ToString());
 
                 // Integer division truncates to whole megabytes, so anything under 1 MB shows as 0
                 // MB.
-                Int64 mbcopy = CurrentBackupTask.BackupBytes / 1024L / 1024L;
-                Int64 mbdone = CurrentBackupTask.BackupedBytes / 1024L / 1024L;
+                Int64 mbcopy = currentBackupTask.BackupBytes / 1024L / 1024L;
+                Int64 mbdone = currentBackupTask.BackupedBytes / 1024L / 1024L;
 
                 template.Replace("{MBCOPIED}", String.Format("{0:#,##0} MB", mbdone));
                 template.Replace("{MBTOCOPY}", String.Format("{0:#,##0} MB", mbcopy));
 
-                template.Replace("{CURRENTSPEED}", String.Format("{0:#,##0} MB", CurrentBackupTask.Transferrate));
-                template.Replace("{AVGSPEED}", String.Format("{0:#,##0} MB", CurrentBackupTask.AverageTransferrate));
+                template.Replace("{CURRENTSPEED}", String.Format("{0:#,##0} MB", currentBackupTask.Transferrate));
+                template.Replace("{AVGSPEED}", String.Format("{0:#,##0} MB", currentBackupTask.AverageTransferrate));
             }
 
             //Part of schedule list
@@ -239,9 +241,10 @@ namespace RDStatusServer
             TcpListener listener = (TcpListener)parameters[1];
             while (true)
             {
+                Socket mySocket = null;
                 try
                 {
-                    Socket mySocket = listener.AcceptSocket();
+                    mySocket = listener.AcceptSocket();
 
                     if (mySocket.Connected == true)
                     {
@@ -274,8 +277,10 @@ namespace RDStatusServer
                 catch
                 {
                     // Abort raises ThreadAbortException inside AcceptSocket; the state check lets
-                    // the loop end then, while any other failure only drops the current request
-                    // and keeps listening.
+                    // the loop end then, while any other failure only drops the current request,
+                    // closing its socket, and keeps listening.
+                    if (mySocket != null)
+                        mySocket.Close();
                     if (serverListenerThread.ThreadState == System.Threading.ThreadState.AbortRequested)
                     {
                         //Thread not longer needed
