@@ -12,8 +12,9 @@
  *
  * Errors: a call that fails returns the Win32 failure value and leaves the Win32 error code in
  * errno, where Mono's SetLastError reads it. Attributes: DIRECTORY, READONLY (no write permission
- * for the owner) and NORMAL. Times are FILETIME values (100 ns since 1601); the creation time is
- * the inode change time, which Linux can't set.
+ * for the owner), REPARSE_POINT (a symbolic link to a folder, as a junction on Windows) and NORMAL.
+ * Times are FILETIME values (100 ns since 1601); the creation time is the inode change time, which
+ * Linux can't set.
  */
 #define _GNU_SOURCE
 #include <dirent.h>
@@ -49,6 +50,7 @@ typedef uint16_t WCHAR;
 #define FILE_ATTRIBUTE_READONLY 0x01
 #define FILE_ATTRIBUTE_DIRECTORY 0x10
 #define FILE_ATTRIBUTE_NORMAL 0x80
+#define FILE_ATTRIBUTE_REPARSE_POINT 0x400
 #define FILE_FLAG_BACKUP_SEMANTICS 0x02000000
 #define GENERIC_WRITE 0x40000000
 #define COPY_FILE_FAIL_IF_EXISTS 1
@@ -304,12 +306,14 @@ static void split_filetime(const struct timespec *t, uint32_t *low, uint32_t *hi
 
 static void fill_find_data(FIND_DATA *data, const char *path, const char *name)
 {
-    struct stat st;
+    struct stat st, link;
     memset(data, 0, sizeof *data);
     if (stat(path, &st) != 0 && lstat(path, &st) != 0)
         return;
     if (S_ISDIR(st.st_mode))
         data->attributes |= FILE_ATTRIBUTE_DIRECTORY;
+    if (S_ISDIR(st.st_mode) && lstat(path, &link) == 0 && S_ISLNK(link.st_mode))
+        data->attributes |= FILE_ATTRIBUTE_REPARSE_POINT;
     if (is_read_only(&st))
         data->attributes |= FILE_ATTRIBUTE_READONLY;
     if (data->attributes == 0)
@@ -532,13 +536,15 @@ BOOL CreateDirectory(const WCHAR *name, void *security)
     return done(0, path, NULL);
 }
 
-/* As on Windows, a read-only folder isn't removed. */
+/* As on Windows, a read-only folder isn't removed, and a link to a folder is removed itself. */
 BOOL RemoveDirectory(const WCHAR *name)
 {
     char *path = map_wide_path(name);
     struct stat st;
     if (lstat(path, &st) != 0)
         return done(win32_error(errno, path), path, NULL);
+    if (S_ISLNK(st.st_mode) && stat(path, &st) == 0 && S_ISDIR(st.st_mode))
+        return done(unlink(path) != 0 ? win32_error(errno, path) : 0, path, NULL);
     if (!S_ISDIR(st.st_mode))
         return done(ERROR_DIRECTORY, path, NULL);
     if (is_read_only(&st))
@@ -643,11 +649,11 @@ BOOL CopyFile(const WCHAR *existing_name, const WCHAR *new_name, BOOL fail_if_ex
     return copy_file(map_wide_path(existing_name), map_wide_path(new_name), fail_if_exists, NULL, NULL);
 }
 
-BOOL CopyFileEx(const char *existing_name, const char *new_name, COPY_PROGRESS progress, void *data,
+BOOL CopyFileEx(const WCHAR *existing_name, const WCHAR *new_name, COPY_PROGRESS progress, void *data,
     BOOL cancel, uint32_t flags)
 {
-    return copy_file(map_path(existing_name), map_path(new_name), flags & COPY_FILE_FAIL_IF_EXISTS,
-        progress, data);
+    return copy_file(map_wide_path(existing_name), map_wide_path(new_name),
+        flags & COPY_FILE_FAIL_IF_EXISTS, progress, data);
 }
 
 /* ---- Network -------------------------------------------------------------------------------- */

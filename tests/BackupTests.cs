@@ -98,6 +98,61 @@ namespace PribeZa.Tests
             Assert.Equal("kept", File.ReadAllText(Path.Combine(f, "2000010200", drive, "kept.txt")));
             Assert.False(File.Exists(Path.Combine(f, "2000010200", drive, "gone.txt")));
             Assert.Equal("kept", File.ReadAllText(Path.Combine(target, "Current", drive, "kept.txt")));
+
+            // With one generation the newest existing one is kept to merge into.
+            setting.Generations = 1;
+            TestSupport.RunBackup(setting);
+
+            Assert.False(Directory.Exists(Path.Combine(f, "2000010200")));
+            Assert.Equal("kept", File.ReadAllText(Path.Combine(f, generation, drive, "kept.txt")));
+        }
+
+        [Fact]
+        public void ExcludedSubfoldersAreLeftOutAndAFolderCheckedInsideOneIsBackedUp()
+        {
+            var folder = TestSupport.NewDriveFolder("exclude");
+            var source = TestSupport.LinuxPath(folder);
+            foreach (var file in new[] { "b/b.txt", "c/c.txt", "c/d/d.txt", "c/d/e/e.txt" }) {
+                TestSupport.Write(source + "/" + file, file);
+            }
+            var target = TestSupport.NewTargetFolder();
+            var setting = TestSupport.NewJob("exclude", target, folder, folder + @"\c\d\e");
+            setting.SelectedFolder.Add(folder + @"\b", false);
+            setting.SelectedFolder.Add(folder + @"\c\d", false);
+
+            TestSupport.RunBackup(setting);
+
+            var current = Path.Combine(target, "Current", "X/" + folder.Substring(3));
+            Assert.Equal(new[] { "c/c.txt", "c/d/e/e.txt" }, Directory.GetFiles(current, "*", SearchOption.AllDirectories)
+                .Select(p => p.Substring(current.Length + 1)).OrderBy(p => p));
+        }
+
+        [Fact]
+        public void TargetOnANetworkShareGetsItsFoldersThere()
+        {
+            var folder = TestSupport.NewDriveFolder("totheshare");
+            TestSupport.Write(TestSupport.LinuxPath(folder) + "/a.txt", "a");
+            var target = TestSupport.NewComputer("nas") + @"\Backup";
+            Directory.CreateDirectory(TestSupport.LinuxPath(target));
+
+            var generation = Generation(TestSupport.RunBackup(TestSupport.NewJob("share", target, folder)));
+
+            var drive = "X/" + folder.Substring(3);
+            Assert.Equal("a", File.ReadAllText(Path.Combine(TestSupport.LinuxPath(target), "F", generation, drive, "a.txt")));
+            Assert.Equal("a", File.ReadAllText(Path.Combine(TestSupport.LinuxPath(target), "Current", drive, "a.txt")));
+        }
+
+        [Fact]
+        public void FolderAddedToATargetIndexGetsTheKeyOfAScannedOne()
+        {
+            var target = TestSupport.NewTargetFolder();
+            Directory.CreateDirectory(Path.Combine(target, "Current/x/scanned"));
+            var index = new TargetInfo(target, new BackupTask(new Setting("index")));
+            Directory.CreateDirectory(Path.Combine(target, "Current/x/added"));
+
+            index.AddFolder(target + @"\Current\x\added");
+
+            Assert.Equal(new[] { @"x\added", @"x\scanned" }, index.Directories.Keys);
         }
 
         [Fact]
@@ -136,7 +191,18 @@ namespace PribeZa.Tests
             Assert.Contains("Stop requested", task.Log);
             Assert.Contains("Backup finished", task.Log);
 
-            TestSupport.RunBackup(setting);
+            // Stop while BackupFinished is raised, when the log file is closed already, and before
+            // a start, when there is none yet.
+            setting.LogToDisk = true;
+            EventHandler stop = (sender, e) => Globals.BackupManager.StopTaskNow();
+            Globals.BackupManager.BackupFinished += stop;
+            try {
+                TestSupport.RunBackup(setting);
+            }
+            finally {
+                Globals.BackupManager.BackupFinished -= stop;
+            }
+            new BackupTask(setting).Stop();
         }
     }
 }

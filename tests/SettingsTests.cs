@@ -89,6 +89,31 @@ namespace PribeZa.Tests
         }
 
         [Fact]
+        public void ReloadKeepsTheJobsWhileTheSettingsFileIsHalfWritten()
+        {
+            var tree = new TreeView();
+            tree.Nodes.Add(new TreeNode("data", 1, 1) { Tag = @"X:\data", Checked = true });
+            Globals.Settings = new SettingsManager();
+            Assert.True(Globals.Settings.SaveSetting("kept", tree, "/t", 1, 2, 5, 0, false, false, true));
+            Globals.SaveSettings();
+            Globals.LoadSettings();
+            var loaded = Globals.Settings;
+            File.WriteAllText(SettingsFile, "<RDWinBackup><Manager>");
+            File.SetLastWriteTime(SettingsFile, DateTime.Now.AddMinutes(1));
+
+            Globals.ReloadSettings();
+
+            Assert.Same(loaded, Globals.Settings);
+            Assert.Equal("<RDWinBackup><Manager>", File.ReadAllText(SettingsFile));
+            // Once the file is whole again, the next reload reads it.
+            Globals.SaveSettings();
+            File.SetLastWriteTime(SettingsFile, DateTime.Now.AddMinutes(2));
+            Globals.ReloadSettings();
+            Assert.NotSame(loaded, Globals.Settings);
+            Assert.Equal(new[] { "kept" }, Globals.Settings.SettingNames.Keys);
+        }
+
+        [Fact]
         public void LanguageFileIsReadInTheTextAndTheOlderBinaryForm()
         {
             Globals.SaveLanguage("de-DE");

@@ -14,6 +14,9 @@ namespace PribeZa.Tests
     {
         readonly string _folder = TestSupport.NewDriveFolder("io");
 
+        [System.Runtime.InteropServices.DllImport("libc")]
+        static extern int symlink(string target, string linkPath);
+
         string Linux(string name)
         {
             return TestSupport.LinuxPath(_folder) + "/" + name;
@@ -114,8 +117,12 @@ namespace PribeZa.Tests
             Assert.Equal(System.IO.FileAttributes.ReadOnly, new FileInfo(Windows("tree/sub/locked.txt")).Attributes);
             Assert.Equal(5, Assert.Throws<Win32Exception>(() => File.Delete(Windows("tree/sub/locked.txt"))).NativeErrorCode);
             Assert.Equal(145, Assert.Throws<Win32Exception>(() => Directory.Delete(Windows("tree"))).NativeErrorCode);
+            // A link to a folder, as a junction on Windows, goes without what it points to.
+            TestSupport.Write(Linux("elsewhere/kept.txt"), "kept");
+            Assert.Equal(0, symlink(Linux("elsewhere"), Linux("tree/sub/junction")));
             Directory.Delete(Windows("tree"), true);
             Assert.False(System.IO.Directory.Exists(Linux("tree")));
+            Assert.Equal("kept", System.IO.File.ReadAllText(Linux("elsewhere/kept.txt")));
         }
 
         [Fact]
@@ -134,6 +141,7 @@ namespace PribeZa.Tests
             Assert.Equal(new DateTime(2001, 2, 3, 4, 5, 6, 700), to.LastWriteTime);
             Assert.Equal(new DateTime(2002, 3, 4, 5, 6, 7), System.IO.File.GetLastAccessTime(Linux("to.txt")));
             Assert.Equal(System.IO.FileAttributes.ReadOnly, to.Attributes);
+            to.UpdateFileTimes(from);
         }
 
         [Fact]

@@ -130,7 +130,8 @@ namespace PribeZa.Tools
 
 		public string Log
 		{
-			get { return String.Join(Environment.NewLine, _logInformations.ToArray()); }
+			// The backup thread adds entries while the window reads the log, so both take the lock.
+			get { lock (_logInformations) return String.Join(Environment.NewLine, _logInformations.ToArray()); }
 		}
 
 		public void AddLog(string row, Globals.LogLevel dependsLoglevel, bool insertLineBreak)
@@ -141,14 +142,19 @@ namespace PribeZa.Tools
 			{
 				if (insertLineBreak)
 				{
-					if (this.Setting.LogToDisk)
-						_logWriter.WriteLine("");
+					// Before the start and after the end of the run there is no log file to write
+					// to, as when Stop comes then.
+					lock (_logInformations)
+					{
+						if (this.Setting.LogToDisk && _logWriter != null)
+							_logWriter.WriteLine("");
+					}
 
 					// Memory keeps the entry unless disk logging is on and LogNotInMemory is set.
 					// With disk logging off, every entry goes to memory regardless of
 					// LogNotInMemory.
 					if (!this.Setting.LogToDisk || !this.Setting.LogNotInMemory)
-						_logInformations.Add("");
+						lock (_logInformations) _logInformations.Add("");
 				}
 			}
 			AddLog(row, dependsLoglevel);
@@ -161,12 +167,15 @@ namespace PribeZa.Tools
 		{
 			if (dependsLoglevel <= Setting.LogLevel)
 			{
-				if (this.Setting.LogToDisk)
-					_logWriter.WriteLine(String.Format(ResManager.Str("LogFormat"), DateTime.Now, (dependsLoglevel == Globals.LogLevel.Error ? "ERROR!!! " : ""), (row)));
+				lock (_logInformations)
+				{
+					if (this.Setting.LogToDisk && _logWriter != null)
+						_logWriter.WriteLine(String.Format(ResManager.Str("LogFormat"), DateTime.Now, (dependsLoglevel == Globals.LogLevel.Error ? "ERROR!!! " : ""), (row)));
+				}
 
 				if (!this.Setting.LogToDisk || !this.Setting.LogNotInMemory)
 				{
-					_logInformations.Add(String.Format(ResManager.Str("LogFormat"), DateTime.Now, (dependsLoglevel == Globals.LogLevel.Error ? "ERROR!!! " : ""), (row)));
+					lock (_logInformations) _logInformations.Add(String.Format(ResManager.Str("LogFormat"), DateTime.Now, (dependsLoglevel == Globals.LogLevel.Error ? "ERROR!!! " : ""), (row)));
 				
 					if (this.NewLogEntry != null) this.NewLogEntry(this, new EventArgs());
 				}
@@ -230,7 +239,9 @@ namespace PribeZa.Tools
 			catch (Exception e)
 			{
 				Globals.WriteExceptionToLog(e);
-				// The exception is logged first and then rethrown on the worker thread.
+				// The exception is logged first, the log file closed with what was written to it,
+				// and the exception then rethrown on the worker thread.
+				lock (_logInformations) { if (_logWriter != null) _logWriter.Close(); _logWriter = null; }
 				throw e;
 			}
 		}
@@ -240,7 +251,7 @@ namespace PribeZa.Tools
 			this.BackupStep = "";
 			AddLog(String.Format(ResManager.Str("BackupFertig")), Globals.LogLevel.Minimum, true);
 			if (this.Setting.LogToDisk)
-				_logWriter.Close();
+				lock (_logInformations) { _logWriter.Close(); _logWriter = null; }
 			if (this.BackupFinished != null) this.BackupFinished(this, new EventArgs());
 			_backupThread = null;
 		}
@@ -297,10 +308,13 @@ namespace PribeZa.Tools
 			// Number of generations to remove so that, together with the one this run adds,
 			// Setting.Generations remain. Example: 5 folders and Generations = 3 gives del = 3, so
 			// indices 0 to 2 are pruned and 3 and 4 kept. A 0 or negative result means nothing is
-			// pruned. This relies on the folder list being in oldest-first order.
+			// pruned. This relies on the folder list being in oldest-first order. The newest
+			// existing generation is always kept, even with Generations 1, since the pruned ones
+			// are merged into it.
 			int del = generations.Length - this.Setting.Generations + 1;
 
 			if (del <= 0) return; // Es wurden noch nicht genügend Generationen gespeichert
+			if (del >= generations.Length) del = generations.Length - 1;
 			
 
 			// generations[del] is the oldest kept generation. Folders and files that only exist in
@@ -938,11 +952,12 @@ namespace PribeZa.Tools
 		{
 			// Each level is built and created one at a time. Empty segments, such as those from a
 			// trailing backslash, are skipped. The first segment, usually the drive, is taken as
-			// is.
+			// is; on a network path "\\server\share" is taken as the first part instead.
 			string[] folders = path.Split('\\');
 			StringBuilder fname = new StringBuilder(); fname.Append(folders[0]);
 
 			int start = 1;
+			if (path.StartsWith(@"\\")) { fname.Append(@"\\" + folders[2] + "\\" + folders[3]); start = 4; }
 			try
 			{
 				do

@@ -180,10 +180,12 @@ namespace PribeZa.Tools
         /// Lädt eine Konfigurationsdatei von der Platte
         /// </summary>
         /// <param name="path">Pfad der Konfigurationsdatei</param>
-        private static void LoadSetting(string path)
+        /// <param name="reload">true, wenn die Einstellungen neu geladen werden</param>
+        private static void LoadSetting(string path, bool reload = false)
         {
             // An unreadable or invalid file is replaced by empty settings that are saved at once,
-            // so the existing file is overwritten.
+            // so the existing file is overwritten. A reload keeps the loaded settings instead, as
+            // the other process may be writing the file, and tries again at the next reload.
             if (System.IO.File.Exists(path))
             {
                 XmlDocument xmlSetting = new XmlDocument();
@@ -194,6 +196,8 @@ namespace PribeZa.Tools
                 }
                 catch
                 {
+                    if (reload)
+                        return;
                     Settings = new SettingsManager();
                     SaveSettings();
                 }
@@ -232,7 +236,7 @@ namespace PribeZa.Tools
             FileInfo settingsFileInfo = new FileInfo(settingsFilePath);
             // Any difference in write time counts as a change, not only a newer time.
             if (settingsFileInfo.LastWriteTime != _settingsFileInfo.LastWriteTime)
-                LoadSetting(settingsFilePath);
+                LoadSetting(settingsFilePath, true);
         }
 
         /// <summary>

@@ -83,8 +83,8 @@ namespace PribeZa.Tools
             //Scanner les dossiers sources
             while (_indexFolder < _sourceFolder.Count)
             {
-                // ScanSubFolder may advance _indexFolder past excluded entries, so the loop index
-                // is shared with it.
+                // Excluded entries are skipped by ScanSubFolder, and entries that lie inside an
+                // excluded folder are scanned when the loop reaches them.
                 ScanSubFolder(_sourceFolder.Keys[_indexFolder]);
                 if (_backupTask.AbortRequested)
                     return;
@@ -102,20 +102,10 @@ namespace PribeZa.Tools
             // Skip the source folders that are not selected
             if (_sourceFolder.ContainsKey(path))
             {
-                // An excluded source folder is skipped together with the consecutive excluded keys
-                // after it, using the shared index. Subfolders reached by recursion are not keys,
-                // so they pass through.
-                while (!_sourceFolder[path])
-                {
-                    _indexFolder++;
-                    if (_indexFolder < _sourceFolder.Count)
-                        path = _sourceFolder.Keys[_indexFolder];
-                    else
-                        return;
-
-                    if (_backupTask.AbortRequested)
-                        return;
-                }
+                // An excluded source folder is skipped, whether the loop in Scan or the recursion
+                // reaches it. Subfolders reached by recursion that are not keys pass through.
+                if (!_sourceFolder[path])
+                    return;
             }
             try
             {

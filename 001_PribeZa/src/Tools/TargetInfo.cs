@@ -108,9 +108,8 @@ namespace PribeZa.Tools
 
         public void AddFolder(String folderName)
         {
-            // _indexMoveRight is set only by the onlyScan constructor; with the other constructor
-            // it stays 0, which yields a key start different from _startIndex.
-            int startIndx = _targetFolder.Length + _indexMoveRight;
+            // The key starts where the scanned keys start, below Current or the scanned folder.
+            int startIndx = _startIndex + _indexMoveRight;
             Directories.Add(folderName.Substring(startIndx).ToLower(), new DirectoryInfo(folderName));
         }
 

@@ -103,7 +103,8 @@ namespace PribeZa.Tools.IO
 
             // Both listings are taken before anything is deleted. Files go first, then subfolders
             // depth-first, and the folder itself last, because RemoveDirectory only removes empty
-            // folders. Reparse-point folders are not in the list and are not descended into.
+            // folders. Reparse-point folders, such as junctions, are not in the list and are not
+            // descended into: RemoveDirectory removes the link itself, not what it points to.
             List<DirectoryInfo> dirs = GetDirectoryInfos(path);
             List<FileInfo> files = GetFileInfos(path);
 
@@ -119,6 +120,8 @@ namespace PribeZa.Tools.IO
             //delete dirs
             foreach (DirectoryInfo d in dirs)
                 Delete(d.FullName, true);
+            foreach (DirData link in GetEntriesInfos(path, true, true))
+                Delete(link.FullName);
 
             // remove dir
             Delete(path);
@@ -219,8 +222,9 @@ namespace PribeZa.Tools.IO
 		
         #region Private Methods
 
-        // Returns a List of type DirData with all containing directories or files of a path
-        private static System.Collections.Generic.List<DirData> GetEntriesInfos(string path, bool directoriesOnly)
+        // Returns a List of type DirData with all containing directories or files of a path;
+        // with reparsePoints, the reparse-point directories instead of the other directories
+        private static System.Collections.Generic.List<DirData> GetEntriesInfos(string path, bool directoriesOnly, bool reparsePoints = false)
         {
             DirectoryInfo.DirectoryDataStruct dirData;
             SafeFindHandle hndFindFile;
@@ -241,7 +245,7 @@ namespace PribeZa.Tools.IO
                     {
                         if (directoriesOnly)
                         {
-                            if (((dirData.FileAttributes & System.IO.FileAttributes.Directory) == System.IO.FileAttributes.Directory) && ((dirData.FileAttributes & System.IO.FileAttributes.ReparsePoint) == 0))
+                            if (((dirData.FileAttributes & System.IO.FileAttributes.Directory) == System.IO.FileAttributes.Directory) && (((dirData.FileAttributes & System.IO.FileAttributes.ReparsePoint) == 0) != reparsePoints))
                                 lstItem.Add(new DirData(dirData, path + (path.EndsWith(@"\") ? "" : @"\") + dirData.FileName));
                         }
                         else

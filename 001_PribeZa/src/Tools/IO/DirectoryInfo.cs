@@ -123,9 +123,9 @@ namespace PribeZa.Tools.IO
 			get { return _dirData.FileAttributes; }
 			set
 			{
-				_dirData.FileAttributes = value;
-				if (!SetFileAttributes(Globals.UnicodePath(_dirData.DirectoryName), (uint)_dirData.FileAttributes))
+				if (!SetFileAttributes(Globals.UnicodePath(_dirData.DirectoryName), (uint)value))
 					throw new System.ComponentModel.Win32Exception();
+				_dirData.FileAttributes = value;
 			}
 		}
 
@@ -137,10 +137,10 @@ namespace PribeZa.Tools.IO
 		public void UpdateDirTime(DirectoryInfo fromDirInfo)
 		{
 			// only if fromDirInfo file exists
+			DirectoryDataStruct fromData = ((DirectoryInfo)fromDirInfo).GetDirectoryDataStruct(fromDirInfo.FullName);
 			SafeFileHandle hndFile = CreateFile(Globals.UnicodePath(_dirData.DirectoryName), GENERIC_WRITE, OPEN_EXISTING, IntPtr.Zero, OPEN_EXISTING, FILE_FLAG_BACKUP_SEMANTICS, IntPtr.Zero);
 			if (hndFile.IsInvalid)
 				throw new System.ComponentModel.Win32Exception();
-			DirectoryDataStruct fromData = ((DirectoryInfo)fromDirInfo).GetDirectoryDataStruct(fromDirInfo.FullName);
 			// The times are copied as raw FILETIME values, so no local-time conversion happens
 			// along the way.
 			UInt64 creationFileTime = fromData.CreationFileTime;

@@ -12,6 +12,7 @@ namespace PribeZa.Tools.IO
 
         internal const uint GENERIC_READ = 0x80000000;
         internal const uint GENERIC_WRITE = 0x40000000;
+        internal const uint FILE_WRITE_ATTRIBUTES = 0x00000100;
         internal const uint FILE_SHARE_READ = 0x00000001;
         internal const uint FILE_SHARE_WRITE = 0x00000002;
         internal const uint OPEN_EXISTING = 3;
@@ -148,13 +149,12 @@ namespace PribeZa.Tools.IO
             {
                 return _fileData.FileAttributes;
             }
-            // Sets the cached value before the OS call, so after a failure the cache holds the
-            // value that was not applied.
+            // The cached value is set only once the OS call has applied it.
             set
             {
-                _fileData.FileAttributes = value;
-                if (SetFileAttributes(Globals.UnicodePath(FullName), (uint)_fileData.FileAttributes) == false)
+                if (SetFileAttributes(Globals.UnicodePath(FullName), (uint)value) == false)
                     throw new Win32Exception();
+                _fileData.FileAttributes = value;
             }
         }
 
@@ -182,16 +182,17 @@ namespace PribeZa.Tools.IO
         /// </summary>
         public void UpdateFileTimes(FileInfo fromFileInfo)
         {
-            // Open file where DateTimes will also be updated
-            SafeFileHandle fileHandle = CreateFile(Globals.UnicodePath(FullName), GENERIC_WRITE, 0x3, IntPtr.Zero, OPEN_EXISTING, 0, IntPtr.Zero);
+            // Get DateTimes from fromFileInfo (better than updating DateTimes one at a time)
+            DirectoryInfo.DirectoryDataStruct directoryData = fromFileInfo.FileDataStruct(fromFileInfo.FullName);
+
+            // Open file where DateTimes will also be updated; writing the attributes and times
+            // alone is also allowed on a read-only file
+            SafeFileHandle fileHandle = CreateFile(Globals.UnicodePath(FullName), FILE_WRITE_ATTRIBUTES, 0x3, IntPtr.Zero, OPEN_EXISTING, 0, IntPtr.Zero);
 
             if (fileHandle.IsInvalid == true)
             {
                 throw new Win32Exception();
             }
-
-            // Get DateTimes from fromFileInfo (better than updating DateTimes one at a time)
-            DirectoryInfo.DirectoryDataStruct directoryData = fromFileInfo.FileDataStruct(fromFileInfo.FullName);
             // Raw FILETIME values are passed on unchanged, so no local/UTC conversion can shift
             // the times.
             ulong creationTime = directoryData.CreationFileTime;
