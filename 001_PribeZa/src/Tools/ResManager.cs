@@ -20,7 +20,7 @@ namespace PribeZa.Tools
         {
             // Uses Application.CurrentCulture, which LoadSettings and SaveLanguage set from the
             // language file. GetString returns null for an unknown name.
-            return ZalveLor.OutStrings.ResourceManager.GetString(fieldName,Application.CurrentCulture);
+            return Resources.OutStrings.ResourceManager.GetString(fieldName,Application.CurrentCulture);
         }
 
         /// <summary>
@@ -33,7 +33,7 @@ namespace PribeZa.Tools
         public static string Str(string fieldName, System.Globalization.CultureInfo ci)
         {
             // Looks up the string in the given culture rather than the application's current one.
-            return ZalveLor.OutStrings.ResourceManager.GetString(fieldName, ci);
+            return Resources.OutStrings.ResourceManager.GetString(fieldName, ci);
         }
     }
 }

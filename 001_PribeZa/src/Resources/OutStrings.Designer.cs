@@ -1,4 +1,4 @@
-namespace ZalveLor {
+namespace PribeZa.Resources {
     /// <summary>
     ///   A strongly-typed resource class, for looking up localized strings, etc.
     /// </summary>
