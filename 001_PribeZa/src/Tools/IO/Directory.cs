@@ -68,7 +68,7 @@ namespace PribeZa.Tools.IO
 			// A trailing backslash is trimmed before opening. Access 0 only queries the object,
 			// and FILE_FLAG_BACKUP_SEMANTICS lets a directory be opened. Any open failure,
 			// including access denied, returns false, and an existing file also returns true.
-			hFile = CreateFile(Globals.UnicodePath(path.Substring(0,path.Length - (path.EndsWith(@"\") ? 1 : 0))), 0, OPEN_EXISTING, IntPtr.Zero, OPEN_EXISTING, Directory.FILE_FLAG_BACKUP_SEMANTICS, IntPtr.Zero);
+			hFile = CreateFile(Globals.UnicodePath(path.Substring(0,path.Length - (path.EndsWith(@"\") ? 1 : 0))), 0, FILE_SHARE_READ | FILE_SHARE_WRITE, IntPtr.Zero, OPEN_EXISTING, Directory.FILE_FLAG_BACKUP_SEMANTICS, IntPtr.Zero);
 			if (hFile.IsInvalid)
 				return false;
 			hFile.Close();

@@ -137,8 +137,8 @@ namespace PribeZa.Tools.IO
 		public void UpdateDirTime(DirectoryInfo fromDirInfo)
 		{
 			// only if fromDirInfo file exists
-			DirectoryDataStruct fromData = ((DirectoryInfo)fromDirInfo).GetDirectoryDataStruct(fromDirInfo.FullName);
-			SafeFileHandle hndFile = CreateFile(Globals.UnicodePath(_dirData.DirectoryName), GENERIC_WRITE, OPEN_EXISTING, IntPtr.Zero, OPEN_EXISTING, FILE_FLAG_BACKUP_SEMANTICS, IntPtr.Zero);
+			DirectoryDataStruct fromData = fromDirInfo.GetDirectoryDataStruct(fromDirInfo.FullName);
+			SafeFileHandle hndFile = CreateFile(Globals.UnicodePath(_dirData.DirectoryName), GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, IntPtr.Zero, OPEN_EXISTING, FILE_FLAG_BACKUP_SEMANTICS, IntPtr.Zero);
 			if (hndFile.IsInvalid)
 				throw new System.ComponentModel.Win32Exception();
 			// The times are copied as raw FILETIME values, so no local-time conversion happens

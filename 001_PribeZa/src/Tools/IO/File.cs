@@ -224,7 +224,7 @@ namespace PribeZa.Tools.IO
         public static bool Exists(string fileName)
         {
             // Open the existing file without requesting any access rights; failure means it is treated as missing.
-            SafeFileHandle hFile = CreateFile(Globals.UnicodePath(fileName), 0, OPEN_EXISTING, IntPtr.Zero,
+            SafeFileHandle hFile = CreateFile(Globals.UnicodePath(fileName), 0, FILE_SHARE_READ | FILE_SHARE_WRITE, IntPtr.Zero,
                 OPEN_EXISTING, 0, IntPtr.Zero);
             // A directory also gives false, since CreateFile opens a directory only with
             // FILE_FLAG_BACKUP_SEMANTICS and the flags passed are 0.

@@ -187,7 +187,7 @@ namespace PribeZa.Tools.IO
 
             // Open file where DateTimes will also be updated; writing the attributes and times
             // alone is also allowed on a read-only file
-            SafeFileHandle fileHandle = CreateFile(Globals.UnicodePath(FullName), FILE_WRITE_ATTRIBUTES, 0x3, IntPtr.Zero, OPEN_EXISTING, 0, IntPtr.Zero);
+            SafeFileHandle fileHandle = CreateFile(Globals.UnicodePath(FullName), FILE_WRITE_ATTRIBUTES, FILE_SHARE_READ | FILE_SHARE_WRITE, IntPtr.Zero, OPEN_EXISTING, 0, IntPtr.Zero);
 
             if (fileHandle.IsInvalid == true)
             {
