@@ -250,7 +250,7 @@ namespace RDStatusServer
                     {
 
                         Byte[] bReceive = new Byte[1024];
-                        Int32 i = mySocket.Receive(bReceive, bReceive.Length, 0);
+                        mySocket.Receive(bReceive, bReceive.Length, SocketFlags.None);
                         String sBuffer = Encoding.ASCII.GetString(bReceive);
                         // Only the first 1024 bytes are read and decoded; anything other than a
                         // GET request is closed without a reply.
@@ -325,7 +325,7 @@ namespace RDStatusServer
                 // listener thread.
                 if (mySocket.Connected == true)
                 {
-                    mySocket.Send(data, data.Length, 0);
+                    mySocket.Send(data, data.Length, SocketFlags.None);
                 }
             }
             catch
